@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace RalroNia
+{
+    /// <summary>
+    /// 通知响应
+    /// </summary>
+    public class WxResult
+    {
+        /// <summary>
+        /// 通知响应代码
+        /// </summary>
+        [JsonPropertyName("code")]
+        public WxResultType ErrCode { get; set; }
+        /// <summary>
+        /// 成功时为ok，失败时为具体错误信息
+        /// </summary>
+        [JsonPropertyName("message")]
+        public string? ErrMessage { get; set; }
+    }
+}
