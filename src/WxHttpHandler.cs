@@ -116,7 +116,7 @@ namespace RalroNia
         static public bool RSAVerifyData(string plaintext, string signtext, string apipublickey)
         {
             using X509Certificate2 apiCert = new X509Certificate2(Encoding.UTF8.GetBytes(apipublickey));
-            using RSACryptoServiceProvider? rsaPublic = apiCert.PublicKey.Key as RSACryptoServiceProvider;
+            using RSA? rsaPublic = apiCert.GetRSAPublicKey();
             if (rsaPublic == null)
                 throw new NullReferenceException("RSACryptography为空");
 
@@ -137,7 +137,7 @@ namespace RalroNia
         static public string? RSAEncrypt(string plaintext, string fp, string pw)
         {
             using X509Certificate2 cert = new X509Certificate2(fp, pw);
-            using System.Security.Cryptography.RSACryptoServiceProvider? rsaPublic = cert.PublicKey.Key as RSACryptoServiceProvider;
+            using RSA? rsaPublic = cert.GetRSAPublicKey();
             if (rsaPublic == null)
                 throw new NullReferenceException("RSACryptography为空");
 
@@ -152,7 +152,7 @@ namespace RalroNia
                 int len = Math.Min(KeySize, rgb.Length - pos);
                 byte[] temp = new byte[len];
                 Array.Copy(rgb, pos, temp, 0, len);
-                byte[] encryptedData = rsaPublic.Encrypt(temp, false);
+                byte[] encryptedData = rsaPublic.Encrypt(temp, RSAEncryptionPadding.Pkcs1);
                 ms.Write(encryptedData, 0, encryptedData.Length);
                 pos += len;
             }
@@ -169,7 +169,7 @@ namespace RalroNia
         static public string? RSADecrypt(string ciphertext, string fp, string pw)
         {
             using X509Certificate2 cert = new X509Certificate2(fp, pw); // 获取私钥，注意密码
-            using RSACryptoServiceProvider? rsaPrivate = cert.GetRSAPrivateKey() as RSACryptoServiceProvider;
+            using RSA? rsaPrivate = cert.GetRSAPrivateKey();
             if (rsaPrivate == null)
                 throw new NullReferenceException("RSACryptography为空");
 
@@ -184,7 +184,7 @@ namespace RalroNia
                 int len = Math.Min(KeySize, rgb.Length - pos);
                 byte[] temp = new byte[len];
                 Array.Copy(rgb, pos, temp, 0, len);
-                byte[] decryptData = rsaPrivate.Decrypt(temp, false);
+                byte[] decryptData = rsaPrivate.Decrypt(temp, RSAEncryptionPadding.Pkcs1);
                 ms.Write(decryptData, 0, decryptData.Length);
                 pos += len;
             }
