@@ -1,9 +1,12 @@
+using System.Text.Json.Serialization;
+
 namespace RalroNia
 {
 
     /// <summary>
     /// 优惠券使用范围 GLOBAL：全场代金券SINGLE
     /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum WxPromotionScope
     {
         /// <summary>
@@ -17,6 +20,7 @@ namespace RalroNia
     /// 优惠类型
     /// 代金券，需要走结算资金的优惠
     /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum WxPromotionType
     {
         CASH = 0,
@@ -27,6 +31,7 @@ namespace RalroNia
     /// <summary>
     /// 微信API返回结果类型
     /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum WxResultType
     {
         /// <summary>
@@ -38,6 +43,7 @@ namespace RalroNia
     /// <summary>
     /// 交易类型
     /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum WxTradeType
     {
         /// <summary>
@@ -55,6 +61,7 @@ namespace RalroNia
     /// <summary>
     /// 交易状态
     /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum WxTradeState
     {
         /// <summary>

@@ -46,7 +46,7 @@ namespace RalroNia {
             // Holds the merchant id, certificate serial number, private key path and proxy used by
             // every request. MchId in the order bodies is read back from here, so the two always
             // match.
-            this.wxRequest = new WxHttpRequest(null)
+            this.wxRequest = new WxHttpRequest(proxy)
             {
                 MerchantId = mchid,
                 SerialNo = serialCode,
