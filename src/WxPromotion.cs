@@ -105,6 +105,6 @@ namespace RalroNia
         /// 优惠商品信息
         /// </summary>
         [JsonPropertyName("goods_detail")]
-        public WxNotifyPromotionGoods[]? Goods;
+        public WxNotifyPromotionGoods[]? Goods { get; set; }
     }
 }
