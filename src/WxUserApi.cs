@@ -50,7 +50,7 @@ namespace RalroNia {
         /// </summary>
         public WxUserApi(string wxAppid, string wxSecret, string host = "api.weixin.qq.com")
         {
-            client = new HttpClient();
+            client = new HttpClient(new Hander { InnerHandler = new HttpClientHandler() });
             WxAppid = wxAppid;
             WxSecret = wxSecret;
             ApiHost = host;

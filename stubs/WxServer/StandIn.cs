@@ -1,6 +1,6 @@
-// Stand-in for the WeChat Pay API v3 host, for the library's tests and example only: it is not
-// the real service. One HTTPS server on localhost, written from what the library sends and reads.
-// Orders are kept in memory and stay unpaid.
+// Stand-in for the WeChat Pay API v3 host and (SnsApi.cs) the WeChat API host, for the library's
+// tests and example only: it is not the real service. One HTTPS server on localhost, written from
+// what the library sends and reads. Orders are kept in memory and stay unpaid.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -28,6 +28,7 @@ public static class StandIn
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, conf.GetValue<int>("Port"), l => l.UseHttps(tls)));
         var app = builder.Build();
         new PayApi(conf, FilePath("MerchantCertificate")).Map(app);
+        new SnsApi(conf).Map(app);
         app.Start();
         return app;
     }
