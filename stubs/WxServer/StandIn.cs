@@ -32,9 +32,6 @@ public static class StandIn
         app.Start();
         return app;
     }
-
-    /// <summary>12 random characters, as the nonces are.</summary>
-    public static string Nonce() => Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
 }
 
 /// <summary>
@@ -55,6 +52,9 @@ sealed class PayApi
     readonly X509Certificate2 merchant, platform;
     readonly RSA platformKey = RSA.Create(2048);
     readonly ConcurrentDictionary<string, Order> orders = new();
+
+    /// <summary>12 random characters, as the nonces are.</summary>
+    static string Nonce() => Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
 
     public PayApi(IConfiguration conf, string merchantPath)
     {
@@ -130,7 +130,7 @@ sealed class PayApi
     IResult Reply(HttpContext ctx, int status, object? body)
     {
         string json = body == null ? "" : JsonSerializer.Serialize(body);
-        string timestamp = $"{DateTimeOffset.Now.ToUnixTimeSeconds()}", nonce = StandIn.Nonce();
+        string timestamp = $"{DateTimeOffset.Now.ToUnixTimeSeconds()}", nonce = Nonce();
         byte[] text = Encoding.UTF8.GetBytes($"{timestamp}\n{nonce}\n{json}\n");
         var headers = ctx.Response.Headers;
         headers["Wechatpay-Timestamp"] = timestamp;
@@ -145,7 +145,7 @@ sealed class PayApi
     /// <summary>The platform certificate, encrypted with AES-256-GCM under the APIv3 key.</summary>
     IResult Certificates(HttpContext ctx)
     {
-        string nonce = StandIn.Nonce();
+        string nonce = Nonce();
         byte[] pem = Encoding.UTF8.GetBytes(platform.ExportCertificatePem()), cipher = new byte[pem.Length], tag = new byte[16];
         using (var aes = new AesGcm(Encoding.UTF8.GetBytes(apiV3Key), tag.Length))
             aes.Encrypt(Encoding.UTF8.GetBytes(nonce), pem, cipher, tag, "certificate"u8);

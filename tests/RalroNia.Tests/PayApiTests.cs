@@ -6,9 +6,15 @@ using static RalroNia.Tests.StandInFixture;
 
 namespace RalroNia.Tests;
 
-public class PayApiTests(StandInFixture standIn) : IClassFixture<StandInFixture>
+public class PayApiTests(StandInFixture standIn) : IClassFixture<StandInFixture>, IDisposable
 {
     readonly string cache = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+    public void Dispose()
+    {
+        File.Delete(cache);
+        File.Delete(cache + ".real");
+    }
 
     WxApiCertManager CertManager(string host) => new(MchId, Serial, MerchantP12, ApiV3Key, cache, host);
 
