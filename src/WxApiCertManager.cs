@@ -75,19 +75,25 @@ namespace RalroNia
             try
             {
                 var result = request.WxGetJson($"https://{apiHost}/v3/certificates", 30000);
-                Collecter = result.JsonReadAsResponse<WxApiCertificatesCollecter>();
+                // An error reply keeps the certificates already loaded.
+                if (!result.IsSuccess)
+                {
+                    return false;
+                }
+                var collecter = result.JsonReadAsResponse<WxApiCertificatesCollecter>();
 
                 // A response with no "data" array is treated as empty, and the file is still
                 // written with no certificates.
-                foreach (var item in Collecter?.Certificates ?? Array.Empty<WxApiCertificates>())
+                foreach (var item in collecter?.Certificates ?? Array.Empty<WxApiCertificates>())
                 {
                     // Each certificate is decrypted with the API v3 key before serializing. That
                     // way the cache file holds the plaintext PublicKey the constructor reads back.
                     item.PublicKey = WxHttpHandler.AesGcmDecrypt(item.EncryptCertificate.AssociatedData, item.EncryptCertificate.Nonce, item.EncryptCertificate.CipherText, apiV3key);
                 }
 
-                // This overwrites the whole cache file, so certificates no longer returned by the
-                // platform drop out.
+                // Collecter is replaced only once every certificate is decrypted. This overwrites
+                // the whole cache file, so certificates no longer returned by the platform drop out.
+                Collecter = collecter;
                 File.WriteAllText(WxLocalCerts.FullName, JsonSerializer.Serialize(Collecter));
                 // Refresh is needed so LastWriteTime shows this write. Without it, the 10-hour age
                 // checks keep seeing the old timestamp and download on every call.
@@ -98,7 +104,8 @@ namespace RalroNia
             catch
             {
                 // Any failure (timeout, network, JSON, decryption, file write) is reported only as
-                // false. The caller then relies on whatever Collecter holds.
+                // false. The caller then relies on whatever Collecter holds, which is the
+                // certificates loaded before unless only the file write failed.
                 return false;
             }
         }

@@ -95,7 +95,7 @@ namespace RalroNia
                 throw new ArgumentNullException(nameof(fp));
             }
 
-            using X509Certificate2 certificate = new X509Certificate2(fp, pw, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            using X509Certificate2 certificate = new X509Certificate2(fp, pw, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
             // The private key is exported as XML and loaded into RSACryptoServiceProvider. This
             // needs the Exportable flag set above.
             string xmlfile = certificate.GetRSAPrivateKey()?.ToXmlString(true) ?? throw new NullReferenceException("秘钥不能为空");

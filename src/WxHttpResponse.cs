@@ -9,7 +9,7 @@ namespace RalroNia
         /// <summary>
         /// 本次请求是否返回成功
         /// </summary>
-        public bool IsSuccess => Response?.StatusCode == System.Net.HttpStatusCode.OK || Response?.StatusCode == System.Net.HttpStatusCode.Accepted;
+        public bool IsSuccess => Response?.StatusCode == System.Net.HttpStatusCode.OK || Response?.StatusCode == System.Net.HttpStatusCode.Accepted || Response?.StatusCode == System.Net.HttpStatusCode.NoContent;
         /// <summary>
         /// 来自微信的响应内容
         /// </summary>
@@ -22,19 +22,19 @@ namespace RalroNia
         /// <summary>
         /// 微信客户端请求相应头中时间戳
         /// </summary>
-        public string? WxTimeStamp => Response?.Headers.GetValues("Wechatpay-Timestamp").FirstOrDefault(x => !string.IsNullOrEmpty(x));
+        public string? WxTimeStamp => Response != null && Response.Headers.TryGetValues("Wechatpay-Timestamp", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
         /// <summary>
         /// 微信客户端请求相应头中验签字符串
         /// </summary>
-        public string? WxNonce => Response?.Headers.GetValues("Wechatpay-Nonce").FirstOrDefault(x => !string.IsNullOrEmpty(x));
+        public string? WxNonce => Response != null && Response.Headers.TryGetValues("Wechatpay-Nonce", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
         /// <summary>
         /// 微信客户端请求相应头中验签串
         /// </summary>
-        public string? WxSignature => Response?.Headers.GetValues("Wechatpay-Signature").FirstOrDefault(x => !string.IsNullOrEmpty(x));
+        public string? WxSignature => Response != null && Response.Headers.TryGetValues("Wechatpay-Signature", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
         /// <summary>
         /// 微信客户端请求相应头中微信平台序号
         /// </summary>
-        public string? WxSerial => Response?.Headers.GetValues("Wechatpay-Serial").FirstOrDefault(x => !string.IsNullOrEmpty(x));
+        public string? WxSerial => Response != null && Response.Headers.TryGetValues("Wechatpay-Serial", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
 
         /// <summary>
         /// 序列化当前微信响应数据为指定类型

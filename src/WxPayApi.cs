@@ -202,8 +202,9 @@ namespace RalroNia {
         /// </summary>
         public bool CloseOrderTrade(string out_trade_no)
         {
-            // Returns only whether the HTTP call succeeded. No body is parsed.
-            var response = this.wxRequest.WxGetJson($"https://{this.apiHost}/v3/pay/transactions/out-trade-no/{out_trade_no}/close");
+            // A POST with the merchant id as its body. Returns only whether the HTTP call succeeded
+            // (204 on success). No reply body is parsed.
+            var response = this.wxRequest.WxPostJsonObject($"https://{this.apiHost}/v3/pay/transactions/out-trade-no/{out_trade_no}/close", new { mchid = this.wxRequest.MerchantId });
             if (this.certManager != null && !response.RSAVerifyOk(this.certManager))
             {
                 throw new Exception("RSA验证不通过！");

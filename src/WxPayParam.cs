@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 namespace RalroNia
@@ -22,9 +23,10 @@ namespace RalroNia
             // its JsonIgnore, so this fallback applies only where the converter is called with
             // null.
             var time = value ?? DateTime.Now.AddMinutes(10);
-            // Local time with the offset from zzz, for example ...T14:05:00+08:00. Seconds are
-            // kept, with no fraction.
-            JsonSerializer.Serialize(writer, time.ToString("yyyy-MM-dd'T'HH:mm:sszzz"), options);
+            // The time with its own offset (zero for UTC, else local), for example
+            // ...T14:05:00+08:00, with colons whatever the culture. Seconds are kept, with no
+            // fraction.
+            JsonSerializer.Serialize(writer, new DateTimeOffset(time).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture), options);
         }
     }
     /// <summary>
@@ -115,6 +117,7 @@ namespace RalroNia
         /// 使用付款码支付不填
         /// </summary>
         [JsonPropertyName("device_id")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string? DeviceId { get; set; }
         /// <summary>
         /// 商户门店信息
@@ -197,6 +200,7 @@ namespace RalroNia
         /// 3.该字段主要用于防止同一张小票分多次支付，以享受多次优惠的情况，正常支付订单不必上传此参数。
         /// </summary>
         [JsonPropertyName("cost_price")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
         public int CostPrice { get; set; }
         /// <summary>
         /// 商品小票ID
@@ -208,6 +212,7 @@ namespace RalroNia
         /// 商品详情
         /// </summary>
         [JsonPropertyName("goods_detail")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public WxPayParamGoodsDetail[]? GoodsDetail { get; set; }
     }
     /// <summary>

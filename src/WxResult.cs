@@ -10,12 +10,12 @@ namespace RalroNia
         /// <summary>
         /// 通知响应代码
         /// </summary>
-        [JsonPropertyName("code")]
+        [JsonPropertyName("errcode")]
         public WxResultType ErrCode { get; set; }
         /// <summary>
         /// 成功时为ok，失败时为具体错误信息
         /// </summary>
-        [JsonPropertyName("message")]
+        [JsonPropertyName("errmsg")]
         public string? ErrMessage { get; set; }
     }
 }

@@ -64,28 +64,30 @@ namespace RalroNia {
         /// </summary>
         public DateTime UpdateAccessTokenTime { get; private set; }
         /// <summary>
-        /// Reuses the cached token until 10 seconds before it expires. With expires_in 7200 it is
-        /// renewed after 7190 seconds. On the first call UpdateAccessTokenTime is the default
-        /// value, so the age is huge. The null token check then forces a fetch.
+        /// Reuses the cached token of the same code until 10 seconds before it expires. With
+        /// expires_in 7200 it is renewed after 7190 seconds. A new code gets its own token. On the
+        /// first call UpdateAccessTokenTime is the default value, so the age is huge. The null
+        /// token check then forces a fetch.
         /// </summary>
         public async Task UpdateAccessToken(string code) {
             var ts = DateTime.Now - UpdateAccessTokenTime;
-            if (AccessToken != null && !string.IsNullOrWhiteSpace(AccessToken.AccessToken) && (ts.TotalSeconds < (AccessToken.Expires - 10)))
+            if (AccessToken != null && code == accessTokenCode && !string.IsNullOrWhiteSpace(AccessToken.AccessToken) && (ts.TotalSeconds < (AccessToken.Expires - 10)))
             {
                 return;//如果AccessToken没有过期，则不需要更新
             }
-            if (AccessToken != null)
+            if (AccessToken != null && code == accessTokenCode)
             {
-                // Once a token exists, later renewals go through refresh. The code is used only if
-                // no refresh token came back.
+                // Once a token of this code exists, later renewals go through refresh. The code is
+                // used only if no refresh token came back.
                 AccessToken = await RefreshWxToken(AccessToken.RefreshToken ?? code);
             }
             else
             {
                 AccessToken = await GetWxToken(code);
             }
-            // The time is stamped only after a successful fetch. A thrown error leaves the old
-            // token and time in place.
+            // The time and code are stamped only after a successful fetch. A thrown error leaves
+            // the old token, code and time in place.
+            accessTokenCode = code;
             UpdateAccessTokenTime = DateTime.Now;
         }
         /// <summary>
@@ -186,6 +188,10 @@ namespace RalroNia {
         /// </summary>
         public readonly string WxAppid, WxSecret, ApiHost;
         private readonly HttpClient client;
+        /// <summary>
+        /// The authorization code the cached AccessToken was fetched for.
+        /// </summary>
+        private string? accessTokenCode;
         /// <summary>
         /// Disposes the shared HttpClient. The instance must not be used afterwards.
         /// </summary>

@@ -40,7 +40,7 @@ sealed class SnsApi(IConfiguration conf)
         app.MapGet("/sns/userinfo", (string? access_token, string? openid) =>
             Live(access_token, openid) ? Results.Json(users[openid!]) : Error(1004, "invalid access_token"));
         app.MapGet("/sns/auth", (string? access_token, string? openid) =>
-            Results.Json(Live(access_token, openid) ? new { code = "SUCCESS", message = "ok" } : new { code = "FAIL", message = "invalid access_token" }));
+            Live(access_token, openid) ? Error(0, "ok") : Error(1004, "invalid access_token"));
     }
 
     IResult NewToken(string openid, string refreshToken)

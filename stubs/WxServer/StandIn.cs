@@ -90,12 +90,14 @@ sealed class PayApi
             Query(ctx, orders.Values.FirstOrDefault(o => o.TransactionId == id)));
         app.MapGet("/v3/pay/transactions/out-trade-no/{no}", (HttpContext ctx, string no) =>
             Query(ctx, orders.GetValueOrDefault(no)));
-        app.MapGet("/v3/pay/transactions/out-trade-no/{no}/close", (HttpContext ctx, string no) =>
+        app.MapPost("/v3/pay/transactions/out-trade-no/{no}/close", (HttpContext ctx, string no) =>
         {
+            if (Body(ctx) is not { } body || (string?)body["mchid"] != mchid)
+                return Error(ctx, 400, "mchid missing or not this merchant's");
             if (!orders.TryGetValue(no, out var order))
                 return Error(ctx, 404, "order not found");
             order.State = "CLOSED";
-            return Reply(ctx, 200, null);
+            return Reply(ctx, 204, null);
         });
     }
 
@@ -164,18 +166,22 @@ sealed class PayApi
         });
     }
 
-    IResult PlaceOrder(HttpContext ctx, string tradeType)
+    /// <summary>The request body as a JSON object, or null when it is not one.</summary>
+    static JsonObject? Body(HttpContext ctx)
     {
-        JsonObject? body;
         try
         {
-            body = JsonNode.Parse((string)ctx.Items["body"]!) as JsonObject;
+            return JsonNode.Parse((string)ctx.Items["body"]!) as JsonObject;
         }
         catch (JsonException)
         {
-            body = null;
+            return null;
         }
-        if (body == null)
+    }
+
+    IResult PlaceOrder(HttpContext ctx, string tradeType)
+    {
+        if (Body(ctx) is not { } body)
             return Error(ctx, 400, "body is not a JSON object");
         if ((string?)body["mchid"] != mchid)
             return Error(ctx, 400, "mchid missing or not this merchant's");

@@ -36,6 +36,28 @@ public class PayApiTests(StandInFixture standIn) : IClassFixture<StandInFixture>
     }
 
     [Fact]
+    public void AFailedUpdateKeepsTheCertificatesItHad()
+    {
+        string serial = CertManager(standIn.Host).Collecter!.Certificates.Single().SerialNumber;
+        var wrongKey = new WxApiCertManager(MchId, Serial, MerchantP12, ApiV3Key.Replace('0', '9'), cache, standIn.Host);
+        var refused = new WxApiCertManager(MchId, "00", MerchantP12, ApiV3Key, cache, standIn.Host);
+
+        foreach (var manager in new[] { wrongKey, refused })
+        {
+            Assert.False(manager.UpdateLocalCerts());
+            Assert.NotNull(manager.GetPublicKey(serial));
+        }
+    }
+
+    [Fact]
+    public void AReplyWithoutSignatureHeadersIsReportedAsSuch()
+    {
+        var reply = new WxHttpResponse { Response = new HttpResponseMessage(HttpStatusCode.BadGateway), JsonResult = "" };
+
+        Assert.Equal("请求结果中不包含公钥ID", Assert.Throws<NullReferenceException>(() => reply.RSAVerifyOk(CertManager(standIn.Host))).Message);
+    }
+
+    [Fact]
     public void NoCacheAndNoServerLeavesNoPublicKey()
     {
         Assert.Equal("平台证书无法获取！", Assert.Throws<Exception>(() => CertManager(DeadHost()).GetPublicKey("00")).Message);

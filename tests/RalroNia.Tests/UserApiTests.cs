@@ -24,7 +24,7 @@ public class UserApiTests(StandInFixture standIn) : IClassFixture<StandInFixture
     }
 
     [Fact]
-    public async Task UserInfoReusesTheTokenOfItsCode()
+    public async Task UserInfoReusesTheTokenOfItsCodeAndANewCodeGetsItsOwn()
     {
         using var api = UserApi();
         string code = Code();
@@ -33,6 +33,7 @@ public class UserApiTests(StandInFixture standIn) : IClassFixture<StandInFixture
 
         Assert.Equal(api.AccessToken!.OpenId, user.OpenId);
         Assert.Equal(user.NickName, (await api.GetWxUserInfo(code)).NickName);
+        Assert.NotEqual(user.OpenId, (await api.GetWxUserInfo(Code())).OpenId);
     }
 
     [Fact]
