@@ -22,19 +22,24 @@ namespace RalroNia
         /// <summary>
         /// 微信客户端请求相应头中时间戳
         /// </summary>
-        public string? WxTimeStamp => Response != null && Response.Headers.TryGetValues("Wechatpay-Timestamp", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
+        public string? WxTimeStamp => Header("Wechatpay-Timestamp");
         /// <summary>
         /// 微信客户端请求相应头中验签字符串
         /// </summary>
-        public string? WxNonce => Response != null && Response.Headers.TryGetValues("Wechatpay-Nonce", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
+        public string? WxNonce => Header("Wechatpay-Nonce");
         /// <summary>
         /// 微信客户端请求相应头中验签串
         /// </summary>
-        public string? WxSignature => Response != null && Response.Headers.TryGetValues("Wechatpay-Signature", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
+        public string? WxSignature => Header("Wechatpay-Signature");
         /// <summary>
         /// 微信客户端请求相应头中微信平台序号
         /// </summary>
-        public string? WxSerial => Response != null && Response.Headers.TryGetValues("Wechatpay-Serial", out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
+        public string? WxSerial => Header("Wechatpay-Serial");
+
+        /// <summary>
+        /// 响应头中第一个非空值，没有该响应头时为null
+        /// </summary>
+        private string? Header(string name) => Response != null && Response.Headers.TryGetValues(name, out var values) ? values.FirstOrDefault(x => !string.IsNullOrEmpty(x)) : null;
 
         /// <summary>
         /// 序列化当前微信响应数据为指定类型
