@@ -98,9 +98,9 @@ namespace RalroNia
             using X509Certificate2 certificate = new X509Certificate2(fp, pw, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
             // The private key is exported as XML and loaded into RSACryptoServiceProvider. This
             // needs the Exportable flag set above.
-            string xmlfile = certificate.GetRSAPrivateKey()?.ToXmlString(true) ?? throw new NullReferenceException("秘钥不能为空");
+            string privateKeyXml = certificate.GetRSAPrivateKey()?.ToXmlString(true) ?? throw new NullReferenceException("秘钥不能为空");
             using RSACryptoServiceProvider rsaCrypto = new RSACryptoServiceProvider();
-            rsaCrypto.FromXmlString(xmlfile);
+            rsaCrypto.FromXmlString(privateKeyXml);
             byte[] data = Encoding.UTF8.GetBytes(plaintext);
             // The signature is PKCS#1 v1.5 over SHA-256, returned as Base64.
             return Convert.ToBase64String(rsaCrypto.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
@@ -120,11 +120,11 @@ namespace RalroNia
             if (rsaPublic == null)
                 throw new NullReferenceException("RSACryptography为空");
 
-            byte[] hashData = Encoding.UTF8.GetBytes(plaintext);
+            byte[] data = Encoding.UTF8.GetBytes(plaintext);
             byte[] signData = Convert.FromBase64String(signtext);
 
             // Verification uses the same PKCS#1 v1.5 / SHA-256 scheme as signing.
-            return rsaPublic.VerifyData(hashData, signData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            return rsaPublic.VerifyData(data, signData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
 
         /// <summary>
@@ -144,12 +144,12 @@ namespace RalroNia
             byte[] rgb = Encoding.UTF8.GetBytes(plaintext);
             // PKCS#1 v1.5 padding uses 11 bytes, so a 2048-bit key takes chunks of at most 256 -
             // 11 = 245 bytes.
-            int KeySize = (rsaPublic.KeySize / 8) - 11;
+            int blockSize = (rsaPublic.KeySize / 8) - 11;
             using MemoryStream ms = new MemoryStream();
             int pos = 0;
             while (pos < rgb.Length)
             {
-                int len = Math.Min(KeySize, rgb.Length - pos);
+                int len = Math.Min(blockSize, rgb.Length - pos);
                 byte[] temp = new byte[len];
                 Array.Copy(rgb, pos, temp, 0, len);
                 byte[] encryptedData = rsaPublic.Encrypt(temp, RSAEncryptionPadding.Pkcs1);
@@ -176,12 +176,12 @@ namespace RalroNia
             byte[] rgb = Convert.FromBase64String(ciphertext);
             // Every encrypted block is exactly the key size, for example 256 bytes for a 2048-bit
             // key. Input must be a whole number of such blocks.
-            int KeySize = rsaPrivate.KeySize / 8;
+            int blockSize = rsaPrivate.KeySize / 8;
             using MemoryStream ms = new MemoryStream();
             int pos = 0;
             while (pos < rgb.Length)
             {
-                int len = Math.Min(KeySize, rgb.Length - pos);
+                int len = Math.Min(blockSize, rgb.Length - pos);
                 byte[] temp = new byte[len];
                 Array.Copy(rgb, pos, temp, 0, len);
                 byte[] decryptData = rsaPrivate.Decrypt(temp, RSAEncryptionPadding.Pkcs1);

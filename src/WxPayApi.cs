@@ -233,8 +233,8 @@ namespace RalroNia {
             }
             // AES-GCM needs all three of associated data, nonce and ciphertext. The key is the
             // APIv3 key, not the private key used for signing.
-            var decreptStr = WxHttpHandler.AesGcmDecrypt(notify.Resource.AssociatedData, notify.Resource.Nonce, notify.Resource.CipherText, key);
-            return System.Text.Json.JsonSerializer.Deserialize<WxPayOrderMessage>(decreptStr)!;
+            var decryptedStr = WxHttpHandler.AesGcmDecrypt(notify.Resource.AssociatedData, notify.Resource.Nonce, notify.Resource.CipherText, key);
+            return System.Text.Json.JsonSerializer.Deserialize<WxPayOrderMessage>(decryptedStr)!;
 
         }
         /// <summary>

@@ -50,7 +50,7 @@ namespace RalroNia {
         /// </summary>
         public WxUserApi(string wxAppid, string wxSecret, string host = "api.weixin.qq.com")
         {
-            client = new HttpClient(new Hander { InnerHandler = new HttpClientHandler() });
+            client = new HttpClient(new Handler { InnerHandler = new HttpClientHandler() });
             WxAppid = wxAppid;
             WxSecret = wxSecret;
             ApiHost = host;
@@ -168,7 +168,7 @@ namespace RalroNia {
         /// <summary>
         /// 重绘一下基础类
         /// </summary>
-        sealed class Hander : DelegatingHandler {
+        sealed class Handler : DelegatingHandler {
             /// <summary>
             /// UA
             /// </summary>
