@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RalroNia
 {
     /// <summary>
-    /// 支付通知回调数据集D-1
+    /// 支付通知回调数据集
     /// </summary>
     public class WxNotifyParam
     {
@@ -41,7 +41,7 @@ namespace RalroNia
     }
 
     /// <summary>
-    /// 通知资源数据集D-2
+    /// 通知资源数据集
     /// </summary>
     public class WxNotifyResource
     {
